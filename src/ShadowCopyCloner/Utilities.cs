@@ -323,12 +323,12 @@ namespace ShadowCopyCloner
             //First Enable The Privilege
             IntPtr token;
             if (Win32.OpenProcessToken(Win32.GetCurrentProcess(), Win32.TokenAccessRights.AdjustPrivileges, out token) == false)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             Win32.TOKEN_PRIVILEGES t_privilege;
             Win32.LUID o_luid;
             if (Win32.LookupPrivilegeValueW(null, privilegeName, out o_luid) == false)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             t_privilege.PrivilegeCount = 1;
             t_privilege.Luid = o_luid;
@@ -337,10 +337,10 @@ namespace ShadowCopyCloner
             else
                 t_privilege.Attributes = 0;
             if (Win32.AdjustTokenPrivileges(token, false, ref t_privilege, 0, IntPtr.Zero, IntPtr.Zero) == false)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             if (Marshal.GetLastWin32Error() == Win32.ERROR_NOT_ALL_ASSIGNED)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
         }
 
         //Sets whether or not the current thread runs in background I/O mode
@@ -358,7 +358,7 @@ namespace ShadowCopyCloner
                     newValue = Win32.THREAD_MODE_BACKGROUND_END;
 
                 if (Win32.SetThreadPriority(Win32.GetCurrentThread(), newValue) == false)
-                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
         }
         #endregion
@@ -486,7 +486,7 @@ namespace ShadowCopyCloner
 
 
             if (diskHandle.IsInvalid || diskHandle.IsClosed)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             using (FileStream reader = new FileStream(diskHandle, System.IO.FileAccess.Read))
             {
                 reader.Seek(startBlock * blockSize, SeekOrigin.Begin);
@@ -514,7 +514,7 @@ namespace ShadowCopyCloner
                 endBlock = 1;
             SafeFileHandle diskHandle = Win32.CreateFileW(diskId, Win32.FileAccess.GenericRead | Win32.FileAccess.GenericWrite, Win32.FileShare.Read | Win32.FileShare.Write, IntPtr.Zero, Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.Normal, IntPtr.Zero);
             if (diskHandle.IsInvalid || diskHandle.IsClosed)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             byte[] readBuffer = new byte[endBlock * blockSize];
             using (FileStream stream = new FileStream(diskHandle, System.IO.FileAccess.ReadWrite))
             {

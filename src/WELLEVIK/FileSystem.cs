@@ -170,7 +170,7 @@ namespace WELLEVIK {
                     if (Marshal.GetLastWin32Error() == Win32.ERROR_FILE_NOT_FOUND)
                         return entryList;
                     else
-                        Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                        Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                 }
 
                 DateTime time, lastAccessTime, lastModTime, creationTime;
@@ -220,7 +220,7 @@ namespace WELLEVIK {
                 // The loop ends when FindNextFileW fails, and only ERROR_NO_MORE_FILES counts as a
                 // normal end. Any other error throws and discards the entries already collected.
                 if (Marshal.GetLastWin32Error() != Win32.ERROR_NO_MORE_FILES)
-                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             // Sorting uses FSEntryInfo.CompareTo, so callers get entries ordered by full path.
             entryList.Sort();
@@ -239,7 +239,7 @@ namespace WELLEVIK {
             // entry throws here; it never returns null.
             using (Win32.SafeFindFileHandle hFile = Win32.FindFirstFileW(path.TrimEnd('\\'), out data)) {
                 if (hFile.IsInvalid || hFile.IsClosed) {
-                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                 }
 
                 //File filetime
@@ -323,14 +323,14 @@ namespace WELLEVIK {
             SafeFileHandle hFile = Win32.CreateFileW(file, Win32.FileAccess.None, Win32.FileShare.Read | Win32.FileShare.Write | Win32.FileShare.Delete, IntPtr.Zero,
                 Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.ReadOnly | Win32.FileAttributes.BackupSemantics, IntPtr.Zero);
             if (hFile.IsClosed || hFile.IsInvalid) {
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             
             Win32.BY_HANDLE_FILE_INFORMATION fileInformation;
 
             if (!Win32.GetFileInformationByHandle(hFile, out fileInformation)) {
                 hFile.Close();
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             hFile.Close();
             // The 64-bit index is (high << 32) + low. It identifies a file only within one volume,
@@ -349,7 +349,7 @@ namespace WELLEVIK {
             // The first argument of CreateHardLinkW is the name of the new link and the second is
             // the existing file it will refer to.
             if (!Win32.CreateHardLinkW(file, target, IntPtr.Zero)) {
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
         }
 
@@ -363,7 +363,7 @@ namespace WELLEVIK {
             SafeFileHandle handle = Win32.CreateFileW(path, Win32.FileAccess.GenericRead, Win32.FileShare.Read | Win32.FileShare.Write, IntPtr.Zero,
                 Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.ReadOnly, IntPtr.Zero);
             if (handle.IsInvalid) {
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             // The FileStream takes over the handle, and disposing the stream closes it.
             return new FileStream(handle, System.IO.FileAccess.Read);
@@ -381,7 +381,7 @@ namespace WELLEVIK {
             // CreateAlways truncates an existing file or creates a new one. Only FileShare.Read is
             // granted while the stream is open.
             if (handle.IsInvalid) {
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             return new FileStream(handle, System.IO.FileAccess.Write);
         }
@@ -390,7 +390,7 @@ namespace WELLEVIK {
             // Fails and throws if the directory already exists or its parent is missing. No
             // security descriptor is passed, so the default one applies.
             if (!Win32.CreateDirectoryW(path, IntPtr.Zero)) {
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
         }
 
@@ -411,7 +411,7 @@ namespace WELLEVIK {
             // ACCESS_SYSTEM_SECURITY is requested so the SACL stream can be read when
             // processSecurity is set.
             if (sourceHandle.IsInvalid || sourceHandle.IsClosed)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             //Open target with write + backup semantics.
             SafeFileHandle targetHandle = Win32.CreateFileW(target, Win32.FileAccess.GenericWrite | Win32.FileAccess.ACCESS_SYSTEM_SECURITY | Win32.FileAccess.WRITE_OWNER | Win32.FileAccess.WRITE_DAC,
@@ -420,7 +420,7 @@ namespace WELLEVIK {
             // throwing.
             if (targetHandle.IsInvalid || targetHandle.IsClosed) {
                 sourceHandle.Close(); sourceHandle.Dispose();
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
 
             uint bufferLength = (uint)buffer.Length;
@@ -441,7 +441,7 @@ namespace WELLEVIK {
                 // the handles close.
                 if (!Win32.BackupRead(sourceHandle, bufferPtr, (uint)buffer.Length, out bytesRead, false, processSecurity, ref context)) {
                     //Marshal the error
-                    int error =  Marshal.GetHRForLastWin32Error();
+                    int error =  Win32.GetHRForLastWin32Error();
                     //Abort the operation
                     Win32.BackupRead(sourceHandle, bufferPtr, bufferLength, out bytesRead, true, processSecurity, ref context);
                     Win32.BackupWrite(targetHandle, bufferPtr, bytesRead, out bytesWritten, true, processSecurity, ref wContext);
@@ -459,7 +459,7 @@ namespace WELLEVIK {
                 // security data too, so it can exceed the file length.
                 if (!Win32.BackupWrite(targetHandle, bufferPtr, bytesRead, out bytesWritten, false, processSecurity, ref wContext)) {
                     //Marshal the error
-                    int error = Marshal.GetHRForLastWin32Error();
+                    int error = Win32.GetHRForLastWin32Error();
                     //Abort the operation
                     Win32.BackupRead(sourceHandle, bufferPtr, (uint)bufferLength, out bytesRead, true, processSecurity, ref context);
                     Win32.BackupWrite(targetHandle, bufferPtr, bytesRead, out bytesWritten, true, processSecurity, ref wContext);
@@ -502,7 +502,7 @@ namespace WELLEVIK {
             // through out. For example, high 1 and low 0 give 4294967296 bytes.
             uint low = Win32.GetCompressedFileSizeW(path, out high);
             if (low == 0xFFFFFFFF){
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
 
             return ((ulong)high << 32) + low;
@@ -522,12 +522,12 @@ namespace WELLEVIK {
                 Win32.FileShare.Read | Win32.FileShare.Write | Win32.FileShare.Delete,
                 IntPtr.Zero, Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.BackupSemantics | Win32.FileAttributes.OpenReparsePoint, IntPtr.Zero);                
             if (hFile.IsInvalid || hFile.IsClosed)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             Win32.FILETIME creationFileTime, lastAccessTime, lastWriteTime;
             
             if (!Win32.GetFileTime(hFile, out creationFileTime, out lastAccessTime, out lastWriteTime)){
                 hFile.Dispose();
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             
             // A timestamp that cannot be converted leaves the caller's value as it was passed in.
@@ -558,7 +558,7 @@ namespace WELLEVIK {
                 Win32.FileShare.Read | Win32.FileShare.Write | Win32.FileShare.Delete,
                 IntPtr.Zero, Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.BackupSemantics | Win32.FileAttributes.OpenReparsePoint, IntPtr.Zero);
             if (hFile.IsInvalid || hFile.IsClosed) 
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             Win32.FILETIME creationFileTime = new Win32.FILETIME();
             Win32.FILETIME lastAccessTime = new Win32.FILETIME();
@@ -581,7 +581,7 @@ namespace WELLEVIK {
 
             if (!Win32.SetFileTime(hFile, ref creationFileTime, ref lastAccessTime, ref lastWriteTime)){
                 hFile.Dispose();
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
             hFile.Dispose();
         }
@@ -608,7 +608,7 @@ namespace WELLEVIK {
         public static Win32.FileAttributes GetFileAttributes(string path) {
             Win32.FileAttributes attributes = Win32.GetFileAttributesW(path);
             if (attributes == Win32.FileAttributes.INVALID)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             return attributes;
         }
 
@@ -620,7 +620,7 @@ namespace WELLEVIK {
         /// <remarks>Refer to the MSDN documentation for a more in-depth explanation of file attribute flags</remarks>
         public static void SetFileAttributes(string path, Win32.FileAttributes attribs) {
             if (!Win32.SetFileAttributesW(path, attribs))
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
         }
 
         /// <summary>
@@ -665,11 +665,11 @@ namespace WELLEVIK {
 
             //Get length
             bufferCount = Win32.GetFullPathNameW(path, bufferCount, buffer, null);
-            if (bufferCount == 0) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+            if (bufferCount == 0) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             buffer = new StringBuilder((int)bufferCount);
             if (Win32.GetFullPathNameW(path, bufferCount, buffer, null) == 0)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             return buffer.ToString();
         }
 
@@ -687,20 +687,20 @@ namespace WELLEVIK {
             if (!Win32.GetVolumeInformationW(volume, label, (uint)label.Capacity,
                 out volumeInfo.SerialNumber, out volumeInfo.MaximumComponentLength, out volumeInfo.FileSystemFlags,
                 fileSystem, (uint)fileSystem.Capacity))
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             volumeInfo.Label = label.ToString();
             volumeInfo.FileSystem = fileSystem.ToString();
 
             uint sectorsPerCluster, bytesPerSector, freeClusters, totalClusters;
             if (!Win32.GetDiskFreeSpaceW(volume, out sectorsPerCluster, out bytesPerSector, out freeClusters, out totalClusters))
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             volumeInfo.BytesPerSector = bytesPerSector;
 
             ulong totalBytes, availableBytes, freeBytes;
             // availableBytes is what the caller's quota allows, while freeBytes is all free space
             // on the volume. FreeBytes stores the latter.
             if (!Win32.GetDiskFreeSpaceExW(volume, out availableBytes, out totalBytes, out freeBytes))
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
 
             volumeInfo.FreeBytes = freeBytes;
             volumeInfo.TotalBytes = totalBytes;            
@@ -727,7 +727,7 @@ namespace WELLEVIK {
                     if (!Win32.DeviceIoControl(
                         volumeHandle, Win32.FSCTL_GET_NTFS_VOLUME_DATA, IntPtr.Zero, 0, outBuffer, (UInt32)outBufferSize, out bytesReturned, IntPtr.Zero)) {
                         Marshal.FreeHGlobal(outBuffer);
-                        Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                        Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                     }
                     Win32.NTFS_VOLUME_DATA_BUFFER volumeData = (Win32.NTFS_VOLUME_DATA_BUFFER)Marshal.PtrToStructure(outBuffer, typeof(Win32.NTFS_VOLUME_DATA_BUFFER));
                     Marshal.FreeHGlobal(outBuffer);
@@ -746,12 +746,12 @@ namespace WELLEVIK {
             // "\\?\Volume{...}\".
             IntPtr handle = Win32.FindFirstVolumeW(builder, 1024);
             if (handle.ToInt32() == -1)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             do {
                 list.Add(builder.ToString());
             } while (Win32.FindNextVolumeW(handle, builder, 1024));
             if (!Win32.FindVolumeClose(handle))
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             return list;
         }
 
@@ -770,12 +770,12 @@ namespace WELLEVIK {
             FSEntryInfo info = GetFSEntryInfo(path);
             if (info.IsDirectory) {
                 if (info.IsMountPoint) {
-                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                 } else if (info.IsSymbolicLink) {
                     ClearAttribs(path);
-                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                 } else if (info.IsReparsePoint) {
-                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                 } else {
                     // Only a plain directory is emptied, child by child and depth first, before it
                     // can be removed. Children are rebuilt from Name so each is deleted under the
@@ -784,12 +784,12 @@ namespace WELLEVIK {
                         FileSystem.SafeDeletePath(Path.Combine(path, child.Name));
                     }
                     ClearAttribs(path);
-                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    if (!Win32.RemoveDirectoryW(path)) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                 }
             } else {
                 //Remove hidden and readonly attrs.
                 ClearAttribs(path);
-                if (!Win32.DeleteFileW(path)) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                if (!Win32.DeleteFileW(path)) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
         }
         public static string GetVolumeForPath(string path) {
@@ -797,7 +797,7 @@ namespace WELLEVIK {
             StringBuilder builder = new StringBuilder(Win32.MAX_PATH);
             // Returns the mount point that holds the path, ending in a backslash, for example
             // "C:\" for "C:\dir\file".
-            if (!Win32.GetVolumePathNameW(path, builder, (uint)builder.Capacity)) Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+            if (!Win32.GetVolumePathNameW(path, builder, (uint)builder.Capacity)) Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             return builder.ToString();
         }
         public const string DevicePrefix = "\\\\.\\";

@@ -21,7 +21,7 @@ namespace WELLEVIK {
                 Win32.FileShare.Read, IntPtr.Zero, Win32.CreationDisposition.OpenExisting,
                 Win32.FileAttributes.BackupSemantics | Win32.FileAttributes.OpenReparsePoint, IntPtr.Zero);
             if (reparsePointHandle.IsInvalid || reparsePointHandle.IsClosed)
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             return reparsePointHandle;
         }
         
@@ -45,7 +45,7 @@ namespace WELLEVIK {
                     if (!Win32.DeviceIoControl(
                         reparsePointHandle, Win32.FSCTL_GET_REPARSE_POINT, IntPtr.Zero, 0, outBuffer, (UInt32)outBufferSize, out bytesReturned, IntPtr.Zero)) {
                         Marshal.FreeHGlobal(outBuffer);
-                        Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                        Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                     }
                     // The set call sends the 8-byte header (tag 4, data length 2, reserved 2) plus
                     // the data length. For example, ReparseDataLength 100 sends 108 bytes. The
@@ -56,7 +56,7 @@ namespace WELLEVIK {
                     //Copy the reparse point data
                     if (!Win32.DeviceIoControl(destReparsePointHandle, Win32.FSCTL_SET_REPARSE_POINT, outBuffer, reparseDataBuffer.ReparseDataLength + 8, IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero)) {
                         Marshal.FreeHGlobal(outBuffer);
-                        Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                        Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
                     }
                     Marshal.FreeHGlobal(outBuffer);
                 }
