@@ -148,7 +148,7 @@ namespace ShadowCopyCloner
             // The browser's root node is the volume name up to its colon, so what follows it is the
             // path from the volume root, starting with a backslash as the clone's ignore list has it.
             string root = volume.Split(':')[0] + ":";
-// The choice is read as the dialog closes: under Mono the tree no longer gives it afterwards.
+            // The choice is read as the dialog closes: under Mono the tree no longer gives it afterwards.
             string chosen = null;
             browser.FormClosing += delegate(object sender, FormClosingEventArgs e) { chosen = browser.Path; };
             if (browser.ShowDialog() != DialogResult.OK || chosen == null || chosen.Length <= root.Length)
