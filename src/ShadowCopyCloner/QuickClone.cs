@@ -110,7 +110,7 @@ namespace ShadowCopyCloner
             parms.Add("customerVersion", Application.ProductVersion);
             try
             {
-                string retVal = Utilities.HttpPost("https://www.clone-vendor.example/crashreports/sccCrashReport.php", parms);
+                string retVal = Utilities.HttpPost(Environment.GetEnvironmentVariable("SCC_CRASH_REPORT_URL") ?? "https://www.clone-vendor.example/crashreports/sccCrashReport.php", parms);
                 if (retVal != null)
                 {
                     serverMessage = retVal;

@@ -88,11 +88,9 @@ namespace ShadowCopyCloner
 
                 string cpReport = "SCC Crash Report " + now + Environment.NewLine;
 
-                // These lines add no newline between them, so the version, bitness and comment
-                // heading run together in the report.
-                cpReport += "Windows Version: " + Environment.OSVersion.VersionString;
+                cpReport += "Windows Version: " + Environment.OSVersion.VersionString + Environment.NewLine;
                 // IntPtr.Size * 8 gives 32 or 64 for the bitness of the running process.
-                cpReport += "Detected Bitness: " + (IntPtr.Size * 8);
+                cpReport += "Detected Bitness: " + (IntPtr.Size * 8) + Environment.NewLine;
 
                 cpReport += "User Comments:" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
 
@@ -126,7 +124,7 @@ namespace ShadowCopyCloner
 
                         reportData.Add("customerVersion", Application.ProductVersion);
 
-                        HttpPost("https://www.scc-support.example/crashreports/sccCrashReport.php", reportData);
+                        HttpPost(Environment.GetEnvironmentVariable("SCC_CRASH_REPORT_URL") ?? "https://www.scc-support.example/crashreports/sccCrashReport.php", reportData);
                     }
                     catch (Exception)
                     {
