@@ -339,8 +339,10 @@ void *CreateFileW(const WCHAR *name, uint32_t access, uint32_t share, void *secu
         mode_access = 1;
         disposition = 3;
     }
-    /* CreationDisposition and FileMode share their numbers, as do the share flags. */
-    intptr_t fd = mono_open(is_link ? "/dev/null" : path, disposition, mode_access, is_link ? 7 : share & 7, &error);
+    /* CreationDisposition and FileMode share their numbers. Every handle shares everything:
+     * Mono's FileStream does not close a handle it was given, so the handle stays open until
+     * it is collected, and a narrower share would refuse the next open of the same file. */
+    intptr_t fd = mono_open(is_link ? "/dev/null" : path, disposition, mode_access, 7, &error);
     if (fd == -1) {
         errno = error;
         return INVALID_HANDLE;
