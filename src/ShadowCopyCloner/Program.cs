@@ -115,28 +115,40 @@ namespace ShadowCopyCloner
                 options.Contains("/timestamps"), options.Contains("/bootable"), options.Contains("/background"),
                 new SccSourceConfig(WELLEVIK.FileSystem.GetVolumeForPath(source)).GetSkippedPaths());
 
+            QCCompletedEventArgs result = RunClone(qc);
+            Console.WriteLine("Bytes scanned: " + qc.BytesScanned + ", bytes copied: " + qc.BytesCopied);
+            return result.CompletedWithErros || result.DidAbort ? 1 : 0;
+        }
+
+        /// <summary>
+        /// Runs a clone to its end, its log lines on the console and Ctrl+C aborting it, and waits
+        /// for the clone thread too: it copies the log to the target after reporting completion.
+        /// </summary>
+        internal static QCCompletedEventArgs RunClone(QuickClone qc)
+        {
             ManualResetEvent completed = new ManualResetEvent(false);
             QCCompletedEventArgs result = null;
             Thread cloneThread = null;
             qc.LogUpdatedEvent += delegate(object sender, QCLogUpdateEventArgs e) { Console.WriteLine(e.NewLogEntry); };
             qc.CloneCompletedEvent += delegate(object sender, QCCompletedEventArgs e)
             {
-                // Raised on the clone thread, which copies the log to the target afterwards.
+                // Raised on the clone thread.
                 result = e;
                 cloneThread = Thread.CurrentThread;
                 completed.Set();
             };
-            Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
+            ConsoleCancelEventHandler abort = delegate(object sender, ConsoleCancelEventArgs e)
             {
                 e.Cancel = true;
                 qc.Abort();
             };
+            Console.CancelKeyPress += abort;
 
             qc.Start();
             completed.WaitOne();
             cloneThread.Join();
-            Console.WriteLine("Bytes scanned: " + qc.BytesScanned + ", bytes copied: " + qc.BytesCopied);
-            return result.CompletedWithErros || result.DidAbort ? 1 : 0;
+            Console.CancelKeyPress -= abort;
+            return result;
         }
 
         static int Skip(string source, string start)
