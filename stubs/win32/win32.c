@@ -544,9 +544,11 @@ static void free_search(SEARCH *s)
 
 static BOOL close_search(void *h)
 {
+    pthread_mutex_lock(&handle_lock);
     SEARCH *s = get_search(h);
+    if (s) searches[(intptr_t)h - 1] = NULL;
+    pthread_mutex_unlock(&handle_lock);
     if (!s) return fail(ERROR_ACCESS_DENIED);
-    searches[(intptr_t)h - 1] = NULL;
     free_search(s);
     return ok();
 }
