@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -9,7 +10,10 @@ using Xunit;
 
 namespace ShadowCopyCloner.Tests
 {
-    /// <summary>QuickClone.SendLastLog against stubs/crashreports.py, with no clone in the process.</summary>
+    /// <summary>
+    /// QuickClone.SendLastLog and Utilities.ReportFatalException against stubs/crashreports.py,
+    /// with no clone in the process.
+    /// </summary>
     public class SendLogTests : IDisposable
     {
         readonly Machine _machine = new Machine("C: System 1073741824 0 0", "D: Backup 1073741824 1 0");
@@ -73,6 +77,58 @@ namespace ShadowCopyCloner.Tests
             string report = Directory.GetFiles(_reports)[0];
             Assert.Equal("Stored " + Path.GetFileName(report) + ": qcErrorReport, customerVersion", message);
             Assert.Equal("--- qcErrorReport\nnewer log\n--- customerVersion\n" + Application.ProductVersion + "\n", File.ReadAllText(report));
+        }
+
+        [Fact]
+        [Trait("Display", "Xvfb")]
+        public void AFatalExceptionIsWrittenAndSentOnYes()
+        {
+            string current = Environment.GetEnvironmentVariable("SCC_TEST_FATAL");
+            if (current != null)
+            {
+                // The process of its own started below: the report ends it. The runner moved to the tests' folder.
+                Directory.SetCurrentDirectory(current);
+                Timer timer = new Timer { Interval = 100 };
+                timer.Tick += delegate
+                {
+                    Form question = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Critical Error");
+                    if (question != null)
+                    {
+                        timer.Stop();
+                        question.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick();
+                    }
+                };
+                timer.Start();
+                try
+                {
+                    throw new InvalidOperationException("The test's own fatal error.");
+                }
+                catch (Exception e)
+                {
+                    Utilities.ReportFatalException(e);
+                }
+                return;
+            }
+
+            StartServer();
+            string folder = Directory.CreateDirectory(_machine.Folder + "/current").FullName;
+            // ReportFatalException ends its process, so it runs in one of its own: this test alone, under the same runner.
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Environment.GetCommandLineArgs()[0] + "\" \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tests.dll") + "\" -method " + GetType().FullName + "." + nameof(AFatalExceptionIsWrittenAndSentOnYes))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["SCC_TEST_FATAL"] = folder;
+            start.EnvironmentVariables["TMPDIR"] = folder;
+            using (Process process = Process.Start(start))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
+
+            string written = File.ReadAllText(Directory.GetFiles(folder, "*SCCCrashReport*.txt").Single());
+            Assert.Matches("\nWindows Version: [^\n]+\nDetected Bitness: (32|64)\nUser Comments:\n\n\nException Trace:\n.*The test's own fatal error\\.", written);
+            Assert.Equal("--- crashReport\n" + written + "--- customerVersion\n" + Application.ProductVersion + "\n", File.ReadAllText(Directory.GetFiles(_reports).Single()));
         }
 
         [Fact]
