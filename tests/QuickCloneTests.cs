@@ -61,6 +61,23 @@ namespace ShadowCopyCloner.Tests
         }
 
         [Fact]
+        public void CompletionIsRaisedOnceTheLogIsCopiedToTheTarget()
+        {
+            _machine.Write("C:", "file.txt", "x");
+            QuickClone qc = NewClone("D:");
+            string targetLog = _machine.Root("D:") + QuickClone.LogFileName;
+            bool copiedAtCompletion = false;
+            qc.CloneCompletedEvent += delegate
+            {
+                copiedAtCompletion = File.Exists(targetLog) && File.ReadAllText(targetLog).Contains("Cloning finished on");
+            };
+
+            Machine.Clone(qc, _log);
+
+            Assert.True(copiedAtCompletion);
+        }
+
+        [Fact]
         public void AbortEndsTheCloneWithDidAbort()
         {
             _machine.Write("C:", "file.txt", "x");

@@ -122,7 +122,7 @@ namespace ShadowCopyCloner
 
         /// <summary>
         /// Runs a clone to its end, its log lines on the console and Ctrl+C aborting it, and waits
-        /// for the clone thread too: it copies the log to the target after reporting completion.
+        /// for the clone thread to end too.
         /// </summary>
         internal static QCCompletedEventArgs RunClone(QuickClone qc)
         {

@@ -914,11 +914,6 @@ namespace ShadowCopyCloner
                 }
             }
 
-            // IsRunning is cleared before the completion event is raised, so handlers can call
-            // Start again.
-            IsRunning = false;
-            CloneCompleted(false, _shouldAbort);
-
             }
             // Copy the log
 
@@ -930,6 +925,11 @@ namespace ShadowCopyCloner
                 System.IO.File.Copy(_src + LogFileName, _tgt + LogFileName, true);
             }
             catch (Exception) { }
+
+            // Raised once the log is closed and copied, so handlers may send it or start again;
+            // IsRunning is cleared first, so Start does not return at once.
+            IsRunning = false;
+            CloneCompleted(false, _shouldAbort);
 
         }
     }
