@@ -78,6 +78,23 @@ namespace ShadowCopyCloner.Tests
         }
 
         [Fact]
+        public void ASecondRunIgnoresAndSkipsTheSamePathsAsTheFirst()
+        {
+            _machine.Write("C:", "pagefile.sys", new string('x', 100000));
+            SccSourceConfig skipList = new SccSourceConfig(_machine.Root("C:"));
+            skipList.AddSkippedPath("\\Temp");
+            skipList.Save();
+            QuickClone qc = NewClone("D:");
+
+            Machine.Clone(qc, _log);
+            QCCompletedEventArgs second = Machine.Clone(qc, _log);
+
+            // Counted twice, the page file would leave less than nothing required: no room.
+            Assert.False(second.CompletedWithErros);
+            Assert.Equal(new[] { "\\Temp" }, new SccSourceConfig(_machine.Root("C:")).GetSkippedPaths());
+        }
+
+        [Fact]
         public void AbortEndsTheCloneWithDidAbort()
         {
             _machine.Write("C:", "file.txt", "x");

@@ -35,6 +35,7 @@ namespace ShadowCopyCloner
         bool _makeBootable;
         bool _backgroundIoMode;
         List<string> _ignorePaths;
+        List<string> _skippedPaths;
         bool _shouldAbort;
         Thread _cloneThread;
         StreamWriter _logStream;
@@ -150,6 +151,8 @@ namespace ShadowCopyCloner
                 _ignorePaths = ignorePaths;
             else
                 _ignorePaths = new List<string>();
+            // Each run starts its ignore list again from these, the paths the caller gave.
+            _skippedPaths = _ignorePaths;
 
             IsRunning = false;
             SpaceRequired = 0;
@@ -562,8 +565,8 @@ namespace ShadowCopyCloner
             tgtConfig.SourceID = srcConfig.BackupID;
             tgtConfig.SourceLabel = srcInfo.Label;
             srcConfig.AddTarget(tgtConfig.BackupID, tgtInfo.Label);
-            srcConfig.SetSkippedPaths(_ignorePaths);
-            tgtConfig.SetSkippedPaths(_ignorePaths);
+            srcConfig.SetSkippedPaths(_skippedPaths);
+            tgtConfig.SetSkippedPaths(_skippedPaths);
             tgtConfig.BackupOS = Environment.OSVersion.VersionString;
             tgtConfig.SourceDiskSignature = Utilities.GetDiskSignature(_src);
             tgtConfig.SourceVolumeSerialNumber = Utilities.GetVolumeSerialNumber(_src);
@@ -582,7 +585,7 @@ namespace ShadowCopyCloner
             }
 
             // Make our shadow copy
-            _ignorePaths = new List<string>(_ignorePaths); // Have to do this to make sure the GUI doesn't look bad
+            _ignorePaths = new List<string>(_skippedPaths); // Have to do this to make sure the GUI doesn't look bad
             _ignorePaths.Add("\\pagefile.sys");
             _ignorePaths.Add("\\hiberfil.sys");
             _ignorePaths.Add("\\$Recycle.Bin");
