@@ -869,7 +869,8 @@ namespace ShadowCopyCloner
 
             // Update the config files with the time.
             LogMessage("");
-            if (_tgt != null)
+            // An aborted clone is not a backup, so its time is not recorded.
+            if (_tgt != null && !_shouldAbort)
             {
                 try
                 {
@@ -886,7 +887,7 @@ namespace ShadowCopyCloner
                     LogMessage(Utilities.ExcToStr(ex));
                 }
             }
-            else
+            else if (_tgt == null)
             {
                 LogMessage("Could not update last backup times because the target did not remount.");
             }
