@@ -458,7 +458,7 @@ namespace ShadowCopyCloner
         //Gets the block size of a disk
         public static uint GetDiskBlockSize(string pDisk)
         {
-            using (ManagementObject mo = new ManagementObject(@"Win32_DiskDrive.DeviceID='" + pDisk + @"'"))
+            using (ManagementObject mo = new ManagementObject(@"Win32_DiskDrive.DeviceID='" + EscapeWqlString(pDisk) + @"'"))
             {
                 mo.Get();
                 return Convert.ToUInt32(mo["BytesPerSector"]);

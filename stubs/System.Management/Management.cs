@@ -35,10 +35,13 @@ namespace System.Management
             _path = path;
         }
 
-        /// <summary>Binds to the object that the path names: Win32_DiskDrive.DeviceID='\\.\PhysicalDriveN'.</summary>
+        /// <summary>
+        /// Binds to the object that the path names: Win32_DiskDrive.DeviceID='\\\\.\\PhysicalDriveN', the
+        /// backslashes of \\.\PhysicalDriveN escaped as in any object path.
+        /// </summary>
         public void Get()
         {
-            Match m = Regex.Match(_path, @"^Win32_DiskDrive\.DeviceID='\\\\\.\\PhysicalDrive(\d+)'$", RegexOptions.IgnoreCase);
+            Match m = Regex.Match(_path, @"^Win32_DiskDrive\.DeviceID='\\\\\\\\\.\\\\PhysicalDrive(\d+)'$", RegexOptions.IgnoreCase);
             if (!m.Success || !Machine.Volumes().Exists(v => v.Disk == int.Parse(m.Groups[1].Value)))
             {
                 throw new Exception("Not found: " + _path);
