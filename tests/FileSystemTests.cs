@@ -81,6 +81,17 @@ namespace ShadowCopyCloner.Tests
         }
 
         [Fact]
+        public void BackupDataOverALongerFileLeavesOnlyTheSourceBytes()
+        {
+            string source = _machine.Write("C:", "notes.txt", "new");
+            string target = _machine.Write("D:", "notes.txt", "old and longer");
+
+            FileSystem.BackupData(source, target, new byte[4096], false);
+
+            Assert.Equal("new", File.ReadAllText(target));
+        }
+
+        [Fact]
         public void SafeDeletePathRemovesReadOnlyTree()
         {
             string file = _machine.Write("D:", "tree/sub/file.txt", "x");

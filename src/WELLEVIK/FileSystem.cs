@@ -422,6 +422,10 @@ namespace WELLEVIK {
                 sourceHandle.Close(); sourceHandle.Dispose();
                 Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
+            // OpenAlways keeps an existing target's bytes, so a target file is cut to nothing
+            // before the source's are written. A directory has no length to cut: this fails
+            // there, and that is left unchecked.
+            Win32.SetEndOfFile(targetHandle);
 
             uint bufferLength = (uint)buffer.Length;
             // The buffer is pinned so the garbage collector cannot move it while BackupRead and

@@ -243,6 +243,9 @@ namespace WELLEVIK {
         public static extern uint GetFullPathNameW(string lpFileName, uint nBufferLength, StringBuilder lpBuffer, IntPtr[] lpFilePart);
 
         [DllImport("kernel32", SetLastError = true)]
+        public static extern bool SetEndOfFile(SafeFileHandle hFile);
+
+        [DllImport("kernel32", SetLastError = true)]
         public static extern bool BackupRead(SafeFileHandle hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead,
             bool bAbort, bool bProcessSecurity, ref IntPtr lpContext);
 

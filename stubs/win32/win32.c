@@ -733,6 +733,13 @@ BOOL BackupWrite(void *h, const void *buffer, uint32_t length, uint32_t *done, B
     return ok();
 }
 
+/* Cuts the file at the handle's position; a folder or link has no length to cut. */
+BOOL SetEndOfFile(void *h)
+{
+    off_t at = lseek((int)(intptr_t)h, 0, SEEK_CUR);
+    return at >= 0 && ftruncate((int)(intptr_t)h, at) == 0 ? ok() : fail(ERROR_ACCESS_DENIED);
+}
+
 /* Symbolic link reparse data: tag, data length, reserved, then the link's own header and names. */
 static BOOL get_reparse_point(const char *path, unsigned char *out, uint32_t size, uint32_t *returned)
 {
