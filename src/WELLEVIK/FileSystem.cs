@@ -343,8 +343,8 @@ namespace WELLEVIK {
         /// <summary>
         /// A convenience method for creating a hard link.
         /// </summary>
-        /// <param name="file">A string representing a path to the source file</param>
-        /// <param name="target">A string representing the destination filename and target. if the destination exists, it will be overwritten!</param>
+        /// <param name="file">A string representing the path of the new link; it must not exist yet</param>
+        /// <param name="target">A string representing a path to the existing file that the link refers to</param>
         public static void CreateHardlink(string file, string target) {
             // The first argument of CreateHardLinkW is the name of the new link and the second is
             // the existing file it will refer to.
