@@ -28,8 +28,16 @@ namespace ShadowCopyCloner
                     uint partNum = Convert.ToUInt32(m.Groups["partNum"].Value);
                     string pathAndName = m.Groups["pathAndName"].Value;
 
-                    ret += "default=" + type + "(" + busNum + ")disk(" + diskNum + ")rdisk(" + rDiskNum + ")partition(" + tPartition + ")" + pathAndName;
-                    ret += Environment.NewLine;
+                    // Like the entries below, only a default on the source moves to the target.
+                    if (rDiskNum == sDisk && partNum == sPartition)
+                    {
+                        ret += "default=" + type + "(" + busNum + ")disk(" + diskNum + ")rdisk(" + rDiskNum + ")partition(" + tPartition + ")" + pathAndName;
+                        ret += Environment.NewLine;
+                    }
+                    else
+                    {
+                        ret += entry + Environment.NewLine;
+                    }
                 }
                 else if (r2.IsMatch(trimmedEntry))
                 {

@@ -132,6 +132,8 @@ namespace ShadowCopyCloner
                     s.WriteLine(p);
                 }
             }
+            // Read again: a file made just now was not there when Exists was first read.
+            configFileInfo.Refresh();
             if (configFileInfo.Exists)
             {
                 configFileInfo.Attributes = configFileInfo.Attributes | FileAttributes.Hidden;

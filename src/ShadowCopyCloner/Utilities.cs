@@ -131,10 +131,9 @@ namespace ShadowCopyCloner
                         MessageBox.Show("Failed to upload the crash report. Please send " + cpReports + " to scc@scc-support.example at your earliest convenience.");
                     }
                 }
-
-                Environment.Exit(0);
             }
             catch (Exception) { /* Out of luck! */ }
+            Environment.Exit(0);
 
         }
 
@@ -283,12 +282,13 @@ namespace ShadowCopyCloner
         }
 
         /// <summary>
-        /// Only a 64-bit process calls the API. Otherwise the method reports success with
-        /// IntPtr.Zero, which RevertWow64Redirection also accepts.
+        /// Only a 32-bit process on 64-bit Windows, the one that is redirected, calls the API.
+        /// Otherwise the method reports success with IntPtr.Zero, which RevertWow64Redirection
+        /// also accepts.
         /// </summary>
         public static bool DisableWow64Redirection(out IntPtr oldValue)
         {
-            if (Environment.OSVersion.Version.Major >= 5 && IntPtr.Size == 8)
+            if (Environment.OSVersion.Version.Major >= 5 && Environment.Is64BitOperatingSystem && IntPtr.Size == 4)
             {
                 IntPtr v = IntPtr.Zero;
                 bool flag = Win32.Wow64DisableWow64FsRedirection(ref v);
@@ -304,7 +304,7 @@ namespace ShadowCopyCloner
 
         public static bool RevertWow64Redirection(IntPtr oldValue)
         {
-            if (Environment.OSVersion.Version.Major >= 5 && IntPtr.Size == 8)
+            if (Environment.OSVersion.Version.Major >= 5 && Environment.Is64BitOperatingSystem && IntPtr.Size == 4)
             {
                 return Win32.Wow64RevertWow64FsRedirection(oldValue);
             }
@@ -1706,6 +1706,8 @@ namespace ShadowCopyCloner
             catch (Exception)
             {
                 updateLog("Failed to write volume serial number to target. HDD: " + diskNum2 + ", Partition Offset: " + cpStartOff);
+                // The disk is brought back online before any failure from here on is rethrown.
+                Utilities.SetDiskOnlineStatus(cpDevNum, true);
                 throw;
             }
             try
@@ -1715,6 +1717,7 @@ namespace ShadowCopyCloner
             catch (Exception)
             {
                 updateLog("Failed to write disk signature to target: " + diskNum2);
+                Utilities.SetDiskOnlineStatus(cpDevNum, true);
                 throw;
             }
             try
@@ -1726,6 +1729,7 @@ namespace ShadowCopyCloner
             catch (Exception)
             {
                 updateLog("Failed to write VSN to backup header. Disk " + cpDevNum + ", Partition " + cpPtnNum + ".");
+                Utilities.SetDiskOnlineStatus(cpDevNum, true);
                 throw;
             }
             updateLog("Magic numbers written.");
@@ -1745,6 +1749,7 @@ namespace ShadowCopyCloner
                     catch (Exception)
                     {
                         updateLog("Failed to mark target partition active. Disk ID: " + diskNum2 + ", Partition " + i);
+                        Utilities.SetDiskOnlineStatus(cpDevNum, true);
                         throw;
                     }
                     break;

@@ -533,6 +533,7 @@ namespace WELLEVIK {
                 hFile.Dispose();
                 Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
             }
+            hFile.Dispose();
             
             // A timestamp that cannot be converted leaves the caller's value as it was passed in.
             try {
