@@ -1428,32 +1428,32 @@ namespace ShadowCopyCloner
 
             // Each drive is mapped to a "\\.\PhysicalDriveN" path so that the same-disk and
             // system-disk checks can compare strings directly.
-            String diskNum = @"\\.\PhysicalDrive" + GetDiskId(srcDrive);
-            String diskNum2 = @"\\.\PhysicalDrive" + GetDiskId(tgtDrive);
-            String diskNum3 = @"\\.\PhysicalDrive" + GetDiskId(FileSystem.GetVolumeForPath(Environment.SystemDirectory));
+            String srcDevPath = @"\\.\PhysicalDrive" + GetDiskId(srcDrive);
+            String tgtDevPath = @"\\.\PhysicalDrive" + GetDiskId(tgtDrive);
+            String sysDevPath = @"\\.\PhysicalDrive" + GetDiskId(FileSystem.GetVolumeForPath(Environment.SystemDirectory));
 
             FileSystem.VolumeInfo voli = FileSystem.GetVolumeInfo(srcDrive);
 
             uint blockSize = voli.BytesPerSector;
 
-            byte[] nulls = new byte[2 * 1024 * 1024];
+            byte[] copyBuffer = new byte[2 * 1024 * 1024];
 
-            if (diskNum == diskNum2)
+            if (srcDevPath == tgtDevPath)
                 throw new MakeBootableSameHDDException();
 
-            if (diskNum2 == diskNum3)
+            if (tgtDevPath == sysDevPath)
                 throw new MakeBootableSystemHDDException();
 
             // Both disks need the 0xAA55 boot signature and no 0xEE protective entry. GPT disks
             // are therefore refused here.
-            if (!Utilities.MbrIsValid(diskNum) || !Utilities.MbrIsValid(diskNum2))
+            if (!Utilities.MbrIsValid(srcDevPath) || !Utilities.MbrIsValid(tgtDevPath))
                 throw new MakeBootableInvalidMBRException();
 
-            int targetPartition = GetActivePartition(diskNum2);
-            int currentPartition = GetPartitionNumber(tgtDrive);
+            int tgtActivePartition = GetActivePartition(tgtDevPath);
+            int tgtPartition = GetPartitionNumber(tgtDrive);
 
             //if the target hard drive has a partition marked as bootable and it's not the one we're cloning then stop
-            if (targetPartition != currentPartition && targetPartition != -1)
+            if (tgtActivePartition != tgtPartition && tgtActivePartition != -1)
                 throw new MakeBootableOtherActivePartitionException();
 
 
@@ -1462,7 +1462,7 @@ namespace ShadowCopyCloner
             if (Environment.OSVersion.Version.Major >= 6)
             {
                 //Backup boot files to target
-                if (GetActivePartition(diskNum) != GetPartitionNumber(srcDrive))
+                if (GetActivePartition(srcDevPath) != GetPartitionNumber(srcDrive))
                 {
                     updateLog("Running system is not marked active in MBR. Looking for boot data...");
                     String systemReservedDrive = null;
@@ -1521,9 +1521,9 @@ namespace ShadowCopyCloner
                                 catch (Exception) { }
                                 try
                                 {
-                                    // nulls serves only as a 2 MiB copy buffer. Its contents are
+                                    // copyBuffer is only scratch space for the copy. Its contents are
                                     // never written out as data.
-                                    FileSystem.BackupData(shadow.ShadowRoot + "bootmgr", tgtDrive + "bootmgr", nulls, true);
+                                    FileSystem.BackupData(shadow.ShadowRoot + "bootmgr", tgtDrive + "bootmgr", copyBuffer, true);
                                 }
                                 catch (Exception e)
                                 {
@@ -1534,7 +1534,7 @@ namespace ShadowCopyCloner
 
                                 try
                                 {
-                                    FileSystem.BackupData(shadow.ShadowRoot + "BOOTSECT.BAK", tgtDrive + "BOOTSECT.BAK", nulls, true);
+                                    FileSystem.BackupData(shadow.ShadowRoot + "BOOTSECT.BAK", tgtDrive + "BOOTSECT.BAK", copyBuffer, true);
                                 }
                                 catch (Exception e)
                                 {
@@ -1547,14 +1547,14 @@ namespace ShadowCopyCloner
                                     if (!FileSystem.DirectoryExists(tgtDrive + "Boot"))
                                         FileSystem.CreateDirectory(tgtDrive + "Boot");
 
-                                    bool sa = false;
-                                    List<string> igp = new List<string>();
-                                    List<string> digp = new List<string>();
+                                    bool shouldAbort = false;
+                                    List<string> ignorePaths = new List<string>();
+                                    List<string> deleteIgnorePaths = new List<string>();
 
                                     // The shadow is copied with synchronize off and the archive
                                     // bit unused, while security, attributes and dates are kept.
                                     // archiveRoot is the live System Reserved volume.
-                                    Utilities.CloneDirectory(ref sa, shadow.ShadowRoot + "Boot\\", tgtDrive + "Boot\\", systemReservedDrive, 2 * 1024 * 1024, false, true, true, false, true, updatePath, updateLog, updateBytesScanned, updateBytesCopied, igp, digp);
+                                    Utilities.CloneDirectory(ref shouldAbort, shadow.ShadowRoot + "Boot\\", tgtDrive + "Boot\\", systemReservedDrive, 2 * 1024 * 1024, false, true, true, false, true, updatePath, updateLog, updateBytesScanned, updateBytesCopied, ignorePaths, deleteIgnorePaths);
                                 }
                                 catch (Exception e)
                                 {
@@ -1612,10 +1612,10 @@ namespace ShadowCopyCloner
             if (!GeneralizeBCD(tgtDrive))
                 throw new MakeBootableCouldNotGeneralizeBCDException();
 
-            int cpDevNum;
+            int tgtDiskNum;
             try
             {
-                cpDevNum = Utilities.GetDiskId(tgtDrive);
+                tgtDiskNum = Utilities.GetDiskId(tgtDrive);
             }
             catch (Exception)
             {
@@ -1623,10 +1623,10 @@ namespace ShadowCopyCloner
                 throw;
             }
 
-            int cpPtnNum;
+            int tgtPartitionNum;
             try
             {
-                cpPtnNum = Utilities.GetPartitionNumber(tgtDrive);
+                tgtPartitionNum = Utilities.GetPartitionNumber(tgtDrive);
             }
             catch (Exception)
             {
@@ -1634,10 +1634,10 @@ namespace ShadowCopyCloner
                 throw;
             }
 
-            ulong cpStartOff;
+            ulong tgtPartitionOffset;
             try
             {
-                cpStartOff = Utilities.GetPartitionOffset(tgtDrive);
+                tgtPartitionOffset = Utilities.GetPartitionOffset(tgtDrive);
             }
             catch (Exception)
             {
@@ -1688,9 +1688,9 @@ namespace ShadowCopyCloner
 
             // The disk must be offline before the raw writes so that Windows does not hold the
             // volume and overwrite the changed boot sector or MBR.
-            if (!Utilities.SetDiskOnlineStatus(cpDevNum, false))
+            if (!Utilities.SetDiskOnlineStatus(tgtDiskNum, false))
             {
-                updateLog("Failed to take target drive (disk " + cpDevNum + ") offline.");
+                updateLog("Failed to take target drive (disk " + tgtDiskNum + ") offline.");
                 throw new MakeBootableFailedToOfflineDiskException();
             }
 
@@ -1701,55 +1701,55 @@ namespace ShadowCopyCloner
             {
                 // The source's volume serial number and disk signature are copied onto the target,
                 // so the clone carries the same identifiers as the source.
-                Utilities.WriteVolumeSerialNumber(diskNum2, cpStartOff, newVSN);
+                Utilities.WriteVolumeSerialNumber(tgtDevPath, tgtPartitionOffset, newVSN);
             }
             catch (Exception)
             {
-                updateLog("Failed to write volume serial number to target. HDD: " + diskNum2 + ", Partition Offset: " + cpStartOff);
+                updateLog("Failed to write volume serial number to target. HDD: " + tgtDevPath + ", Partition Offset: " + tgtPartitionOffset);
                 // The disk is brought back online before any failure from here on is rethrown.
-                Utilities.SetDiskOnlineStatus(cpDevNum, true);
+                Utilities.SetDiskOnlineStatus(tgtDiskNum, true);
                 throw;
             }
             try
             {
-                Utilities.WriteDiskSignature(diskNum2, newSig);
+                Utilities.WriteDiskSignature(tgtDevPath, newSig);
             }
             catch (Exception)
             {
-                updateLog("Failed to write disk signature to target: " + diskNum2);
-                Utilities.SetDiskOnlineStatus(cpDevNum, true);
+                updateLog("Failed to write disk signature to target: " + tgtDevPath);
+                Utilities.SetDiskOnlineStatus(tgtDiskNum, true);
                 throw;
             }
             try
             {
                 // NTFS keeps a second copy of the boot sector in the last sector of the partition,
                 // so the serial number is written there as well.
-                Utilities.WriteBackupVolumeSerialNumber((uint)cpDevNum, (uint)cpPtnNum, newVSN, updateLog);
+                Utilities.WriteBackupVolumeSerialNumber((uint)tgtDiskNum, (uint)tgtPartitionNum, newVSN, updateLog);
             }
             catch (Exception)
             {
-                updateLog("Failed to write VSN to backup header. Disk " + cpDevNum + ", Partition " + cpPtnNum + ".");
-                Utilities.SetDiskOnlineStatus(cpDevNum, true);
+                updateLog("Failed to write VSN to backup header. Disk " + tgtDiskNum + ", Partition " + tgtPartitionNum + ".");
+                Utilities.SetDiskOnlineStatus(tgtDiskNum, true);
                 throw;
             }
             updateLog("Magic numbers written.");
 
             updateLog("Locating target partition and marking it active...");
 
-            // currentPartition comes from WMI's Index, which is 0-based, so it lines up with MBR
+            // tgtPartition comes from WMI's Index, which is 0-based, so it lines up with MBR
             // entry i. If it is -2 (not found), no entry matches and nothing is marked active.
             for (int i = 0; i < 4; ++i)
             {
-                if (i == currentPartition)
+                if (i == tgtPartition)
                 {
                     try
                     {
-                        Utilities.MarkPartitionActive(diskNum2, i, true);
+                        Utilities.MarkPartitionActive(tgtDevPath, i, true);
                     }
                     catch (Exception)
                     {
-                        updateLog("Failed to mark target partition active. Disk ID: " + diskNum2 + ", Partition " + i);
-                        Utilities.SetDiskOnlineStatus(cpDevNum, true);
+                        updateLog("Failed to mark target partition active. Disk ID: " + tgtDevPath + ", Partition " + i);
+                        Utilities.SetDiskOnlineStatus(tgtDiskNum, true);
                         throw;
                     }
                     break;
@@ -1759,14 +1759,14 @@ namespace ShadowCopyCloner
             updateLog("Target partition should be marked active now.");
             updateLog("Bringing the target disk back online...");
 
-            if (!Utilities.SetDiskOnlineStatus(cpDevNum, true))
+            if (!Utilities.SetDiskOnlineStatus(tgtDiskNum, true))
             {
-                updateLog("Failed to bring target disk (" + cpDevNum + ") back online.");
+                updateLog("Failed to bring target disk (" + tgtDiskNum + ") back online.");
                 throw new MakeBootableFailedToOnlineDiskException();
             }
 
             updateLog("Target drive should be online now.");
-            updateLog("Searching for the new drive letter (max " + (60) + " seconds)...");
+            updateLog("Searching for the new drive letter (max 60 seconds)...");
 
             // tgtDrive is cleared so that a null result means the remounted volume was not found.
             tgtDrive = null;
@@ -1853,7 +1853,7 @@ namespace ShadowCopyCloner
             }
             else
             {
-                updateLog("Target did not re-mount within " + (int)(60) + " seconds.");
+                updateLog("Target did not re-mount within 60 seconds.");
             }
 
             // Returns the new root path, for example "E:\", or null if the cookie was not found in
