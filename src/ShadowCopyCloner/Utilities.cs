@@ -475,10 +475,10 @@ namespace ShadowCopyCloner
             long startBlock = startByte / blockSize;
             // This is a count of blocks taken from byteCount alone, not an end position, with a
             // minimum of one block.
-            long endBlock = byteCount / blockSize;
-            if (endBlock < 1)
-                endBlock = 1;
-            byte[] readBuffer = new byte[endBlock * blockSize];
+            long blockCount = byteCount / blockSize;
+            if (blockCount < 1)
+                blockCount = 1;
+            byte[] readBuffer = new byte[blockCount * blockSize];
 
             SafeFileHandle diskHandle = Win32.CreateFileW(diskId, Win32.FileAccess.GenericRead, Win32.FileShare.Write, IntPtr.Zero, Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.Normal, IntPtr.Zero);
 
@@ -488,7 +488,7 @@ namespace ShadowCopyCloner
             using (FileStream reader = new FileStream(diskHandle, System.IO.FileAccess.Read))
             {
                 reader.Seek(startBlock * blockSize, SeekOrigin.Begin);
-                reader.Read(readBuffer, 0, (int)(endBlock * blockSize));
+                reader.Read(readBuffer, 0, (int)(blockCount * blockSize));
             }
             int offset = (int)(startByte % blockSize);
             byte[] resultArray = new byte[byteCount];
@@ -507,23 +507,23 @@ namespace ShadowCopyCloner
             int byteCount = bytes.GetLength(0);
             int blockSize = (int)GetDiskBlockSize(diskId);
             long startBlock = startByte / blockSize;
-            long endBlock = byteCount / blockSize;
-            if (endBlock < 1)
-                endBlock = 1;
+            long blockCount = byteCount / blockSize;
+            if (blockCount < 1)
+                blockCount = 1;
             SafeFileHandle diskHandle = Win32.CreateFileW(diskId, Win32.FileAccess.GenericRead | Win32.FileAccess.GenericWrite, Win32.FileShare.Read | Win32.FileShare.Write, IntPtr.Zero, Win32.CreationDisposition.OpenExisting, Win32.FileAttributes.Normal, IntPtr.Zero);
             if (diskHandle.IsInvalid || diskHandle.IsClosed)
                 Marshal.ThrowExceptionForHR(Win32.GetHRForLastWin32Error());
-            byte[] readBuffer = new byte[endBlock * blockSize];
+            byte[] readBuffer = new byte[blockCount * blockSize];
             using (FileStream stream = new FileStream(diskHandle, System.IO.FileAccess.ReadWrite))
             {
                 stream.Seek(startBlock * blockSize, SeekOrigin.Begin);
 
-                stream.Read(readBuffer, 0, (int)(endBlock * blockSize));
+                stream.Read(readBuffer, 0, (int)(blockCount * blockSize));
                 long offset = startByte % blockSize;
 
                 Array.Copy(bytes, 0, readBuffer, offset, byteCount);
                 stream.Seek(startBlock * blockSize, SeekOrigin.Begin);
-                stream.Write(readBuffer, 0, (int)(endBlock * blockSize));
+                stream.Write(readBuffer, 0, (int)(blockCount * blockSize));
             }
         }
 
@@ -556,23 +556,23 @@ namespace ShadowCopyCloner
         {
             string dl = dletter.Split(new Char[] { ':' })[0] + ":";
             uint value = 0;
-            ManagementObjectCollection logicalDisks = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + EscapeWqlString(dl) + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get();
-            foreach (ManagementObject logicalDisk in logicalDisks)
+            ManagementObjectCollection partitions = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + EscapeWqlString(dl) + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get();
+            foreach (ManagementObject partition in partitions)
             {
                 try
                 {
-                    ManagementObjectCollection partitions = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + logicalDisk["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get();
-                    foreach (ManagementObject partition in partitions)
+                    ManagementObjectCollection diskDrives = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get();
+                    foreach (ManagementObject diskDrive in diskDrives)
                     {
-                        value = Convert.ToUInt32(partition["Signature"]);
+                        value = Convert.ToUInt32(diskDrive["Signature"]);
                         break;
                     }
-                    partitions.Dispose();
+                    diskDrives.Dispose();
                     break;
                 }
                 catch (Exception) { break; }
             }
-            logicalDisks.Dispose();
+            partitions.Dispose();
             return value;
         }
 
@@ -664,18 +664,18 @@ namespace ShadowCopyCloner
             {
                 // 43605 is 0xAA55, the MBR boot signature read little-endian from bytes 510 and
                 // 511.
-                byte[] b = ReadRawDisk(pDisk, 510, 2, null);
-                bool createdHDD = BitConverter.ToUInt16(b, 0) != 43605;
+                byte[] signatureBytes = ReadRawDisk(pDisk, 510, 2, null);
+                bool missingBootSignature = BitConverter.ToUInt16(signatureBytes, 0) != 43605;
 
                 // Byte 450 is the type of the first entry. 238 is 0xEE, the GPT protective type.
-                byte[] bMsBytes = ReadRawDisk(pDisk, 450, 1, null);
-                byte msbyte = bMsBytes[0];
+                byte[] firstTypeBytes = ReadRawDisk(pDisk, 450, 1, null);
+                byte firstPartitionType = firstTypeBytes[0];
 
-                bool has8e = msbyte == 238;
+                bool isGptProtective = firstPartitionType == 238;
 
                 // Any read failure counts as invalid, for example when the process lacks
                 // administrator rights.
-                return !createdHDD && !has8e;
+                return !missingBootSignature && !isGptProtective;
 
             }
             catch (Exception)
