@@ -733,8 +733,8 @@ namespace ShadowCopyCloner
                     {
                         // The second ignore list holds only the target config file name. It is
                         // passed alongside the full ignore list into the copy.
-                        List<string> umIgnorePaths = new List<string>();
-                        umIgnorePaths.Add("\\" + SccTargetConfig.FileName);
+                        List<string> deleteIgnorePaths = new List<string>();
+                        deleteIgnorePaths.Add("\\" + SccTargetConfig.FileName);
                         LogMessage("Cloning Files...");
                         Utilities.CloneDirectory(
                             ref _shouldAbort,
@@ -752,7 +752,7 @@ namespace ShadowCopyCloner
                             new Utilities.BytesScannedFunc(DCBytesScanned),
                             new Utilities.BytesCopiedFunc(DCBytesCopied),
                             _ignorePaths,
-                            umIgnorePaths);
+                            deleteIgnorePaths);
                     }
                 }
                 catch (Exception ex)

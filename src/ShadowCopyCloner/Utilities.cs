@@ -84,25 +84,25 @@ namespace ShadowCopyCloner
                 DateTime now = DateTime.Now;
                 // The file name embeds the time down to the second. For example, 3 Jan 2024 at
                 // 2:05:09 PM gives "SCCCrashReport 1-3-2024 02 05 09 PM.txt".
-                string cpReports = Environment.SystemDirectory.Split(new char[] { ':' })[0] + ":\\" + "SCCCrashReport" + String.Format("{0: M-d-yyyy hh mm ss tt}", now) + ".txt";
+                string reportPath = Environment.SystemDirectory.Split(new char[] { ':' })[0] + ":\\" + "SCCCrashReport" + String.Format("{0: M-d-yyyy hh mm ss tt}", now) + ".txt";
 
-                string cpReport = "SCC Crash Report " + now + Environment.NewLine;
+                string report = "SCC Crash Report " + now + Environment.NewLine;
 
-                cpReport += "Windows Version: " + Environment.OSVersion.VersionString + Environment.NewLine;
+                report += "Windows Version: " + Environment.OSVersion.VersionString + Environment.NewLine;
                 // IntPtr.Size * 8 gives 32 or 64 for the bitness of the running process.
-                cpReport += "Detected Bitness: " + (IntPtr.Size * 8) + Environment.NewLine;
+                report += "Detected Bitness: " + (IntPtr.Size * 8) + Environment.NewLine;
 
-                cpReport += "User Comments:" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
+                report += "User Comments:" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
 
-                cpReport += "Exception Trace:" + Environment.NewLine;
-                cpReport += e;
+                report += "Exception Trace:" + Environment.NewLine;
+                report += e;
 
-                StreamWriter sw = new StreamWriter(cpReports);
-                sw.WriteLine(cpReport);
+                StreamWriter sw = new StreamWriter(reportPath);
+                sw.WriteLine(report);
                 sw.Close();
                 sw.Dispose();
 
-                DialogResult result = MessageBox.Show("Shadow Copy Cloner has encountered a critical error and must quit." + Environment.NewLine + "See " + cpReports + " for more information." + Environment.NewLine + Environment.NewLine + "Would you like to send a crash report to EvvoLor, LLC?", "Critical Error", MessageBoxButtons.YesNo);
+                DialogResult result = MessageBox.Show("Shadow Copy Cloner has encountered a critical error and must quit." + Environment.NewLine + "See " + reportPath + " for more information." + Environment.NewLine + Environment.NewLine + "Would you like to send a crash report to EvvoLor, LLC?", "Critical Error", MessageBoxButtons.YesNo);
 
                 if (result == DialogResult.Yes)
                 {
@@ -112,7 +112,7 @@ namespace ShadowCopyCloner
 
                         Dictionary<string, string> reportData = new Dictionary<string, string>();
 
-                        reportData.Add("crashReport", cpReport);
+                        reportData.Add("crashReport", report);
 
                         // Optional licence fields are only sent when present, so the form may
                         // carry two to four keys.
@@ -128,7 +128,7 @@ namespace ShadowCopyCloner
                     }
                     catch (Exception)
                     {
-                        MessageBox.Show("Failed to upload the crash report. Please send " + cpReports + " to scc@scc-support.example at your earliest convenience.");
+                        MessageBox.Show("Failed to upload the crash report. Please send " + reportPath + " to scc@scc-support.example at your earliest convenience.");
                     }
                 }
             }
@@ -758,34 +758,34 @@ namespace ShadowCopyCloner
                 if (Environment.OSVersion.Version.Major >= 6)
                 {
                     // tgtDrive must end in a backslash, for example "E:\".
-                    string cpBcdFile = tgtDrive + "Boot\\BCD";
+                    string bcdFile = tgtDrive + "Boot\\BCD";
 
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = false;
                     startInfo.ErrorDialog = false;
                     startInfo.FileName = "bcdedit";
-                    startInfo.Arguments = "/store \"" + cpBcdFile + "\" /set {default} osdevice boot";
+                    startInfo.Arguments = "/store \"" + bcdFile + "\" /set {default} osdevice boot";
 
                     Process process = Process.Start(startInfo);
                     process.WaitForExit();
 
-                    startInfo.Arguments = "/store \"" + cpBcdFile + "\" /set {default} device boot";
+                    startInfo.Arguments = "/store \"" + bcdFile + "\" /set {default} device boot";
 
                     process = Process.Start(startInfo);
                     process.WaitForExit();
 
-                    startInfo.Arguments = "/store \"" + cpBcdFile + "\" /set {bootmgr} device boot";
+                    startInfo.Arguments = "/store \"" + bcdFile + "\" /set {bootmgr} device boot";
 
                     process = Process.Start(startInfo);
                     process.WaitForExit();
 
-                    startInfo.Arguments = "/store \"" + cpBcdFile + "\" /set {memdiag} device boot";
+                    startInfo.Arguments = "/store \"" + bcdFile + "\" /set {memdiag} device boot";
 
                     process = Process.Start(startInfo);
                     process.WaitForExit();
 
-                    startInfo.Arguments = "/store \"" + cpBcdFile + "\" /set {ntldr} device boot";
+                    startInfo.Arguments = "/store \"" + bcdFile + "\" /set {ntldr} device boot";
 
                     process = Process.Start(startInfo);
                     process.WaitForExit();
@@ -921,16 +921,16 @@ namespace ShadowCopyCloner
                 updateLog("Continuing with clone...");
             }
 
-            var psl = new List<string>();
+            var upperIgnorePaths = new List<string>();
             foreach (string s in ignorePaths)
             {
-                psl.Add(s.ToUpper());
+                upperIgnorePaths.Add(s.ToUpper());
             }
 
-            var psl2 = new List<string>();
+            var upperDeleteIgnorePaths = new List<string>();
             foreach (string s in deleteIgnorePaths)
             {
-                psl2.Add(s.ToUpper());
+                upperDeleteIgnorePaths.Add(s.ToUpper());
             }
 
             string srcDirFull = FileSystem.GetFullPathName(srcDir).TrimEnd(new char[] { '\\' });
@@ -980,7 +980,7 @@ namespace ShadowCopyCloner
                         if (shouldAbort)
                             break;
 
-                        if (psl2.Contains((cdir + tgtEntry.Name).ToUpper()))
+                        if (upperDeleteIgnorePaths.Contains((cdir + tgtEntry.Name).ToUpper()))
                         {
                             updateLog("Skipped Deleting: " + tgtEntry.FullPath);
                             continue;
@@ -1021,7 +1021,7 @@ namespace ShadowCopyCloner
                     if (shouldAbort)
                         break;
 
-                    if (psl.Contains((cdir + entry.Name).ToUpper()))
+                    if (upperIgnorePaths.Contains((cdir + entry.Name).ToUpper()))
                     {
                         updateLog("Ignored: " + entry.FullPath);
                         continue;
