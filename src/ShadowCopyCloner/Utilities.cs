@@ -625,7 +625,7 @@ namespace ShadowCopyCloner
 
             // Example: startLBA 2048, numSectors 204800, 512-byte sectors gives the last sector
             // 206847 at byte 105,905,664. The serial number is read 72 bytes further in.
-            long backupVSNOffset = (long)(startLBA + numSectors - 1) * (long)blockSize;
+            long backupVSNOffset = (long)(startLBA + numSectors - 1) * blockSize;
 
             byte[] backupVSN = ReadRawDisk(pDiskPath, backupVSNOffset + 72, 8, logFunc);
 
@@ -652,7 +652,7 @@ namespace ShadowCopyCloner
 
             // Uses the same layout as GetBackupVolumeSerialNumber, so the backup boot sector copy
             // at the end of the partition is patched.
-            long backupVSNOffset = (long)(startLBA + numSectors - 1) * (long)blockSize;
+            long backupVSNOffset = (long)(startLBA + numSectors - 1) * blockSize;
 
             WriteRawDisk(@"\\.\PhysicalDrive" + pDisk, backupVSNOffset + 72, BitConverter.GetBytes(serialNumber), logFunc);
         }

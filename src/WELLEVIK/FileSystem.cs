@@ -443,7 +443,7 @@ namespace WELLEVIK {
                 // BackupRead and BackupWrite keep their position in context and wContext between
                 // calls. On an error, both are called with abort true to release that state before
                 // the handles close.
-                if (!Win32.BackupRead(sourceHandle, bufferPtr, (uint)buffer.Length, out bytesRead, false, processSecurity, ref context)) {
+                if (!Win32.BackupRead(sourceHandle, bufferPtr, bufferLength, out bytesRead, false, processSecurity, ref context)) {
                     //Marshal the error
                     int error =  Win32.GetHRForLastWin32Error();
                     //Abort the operation
@@ -465,7 +465,7 @@ namespace WELLEVIK {
                     //Marshal the error
                     int error = Win32.GetHRForLastWin32Error();
                     //Abort the operation
-                    Win32.BackupRead(sourceHandle, bufferPtr, (uint)bufferLength, out bytesRead, true, processSecurity, ref context);
+                    Win32.BackupRead(sourceHandle, bufferPtr, bufferLength, out bytesRead, true, processSecurity, ref context);
                     Win32.BackupWrite(targetHandle, bufferPtr, bytesRead, out bytesWritten, true, processSecurity, ref wContext);
                     sourceHandle.Close();
                     targetHandle.Close();
@@ -480,7 +480,7 @@ namespace WELLEVIK {
                 
             } while (bytesRead > 0);
             //Abort operation (dispose read-data context)
-            Win32.BackupRead(sourceHandle, bufferPtr, (uint)bufferLength, out bytesRead, true, processSecurity, ref context);
+            Win32.BackupRead(sourceHandle, bufferPtr, bufferLength, out bytesRead, true, processSecurity, ref context);
             // The closing calls with abort true free both contexts. They must come before the
             // handles are closed.
             Win32.BackupWrite(targetHandle, bufferPtr, bytesRead, out bytesWritten, true, processSecurity, ref wContext);
@@ -571,18 +571,18 @@ namespace WELLEVIK {
                                     
             // ToFileTime converts local time to UTC file time. Each value is split into halves:
             // 0x0000000100000005 gives high 1 and low 5.
-            long fileTime = created.ToFileTime();
-            long fileTime2 = accessed.ToFileTime();
-            long fileTime3 = written.ToFileTime();
+            long createdFileTime = created.ToFileTime();
+            long accessedFileTime = accessed.ToFileTime();
+            long writtenFileTime = written.ToFileTime();
             
-            creationFileTime.dwHighDateTime = (uint)(fileTime >> 32);
-            creationFileTime.dwLowDateTime = (uint)fileTime;
+            creationFileTime.dwHighDateTime = (uint)(createdFileTime >> 32);
+            creationFileTime.dwLowDateTime = (uint)createdFileTime;
 
-            lastAccessTime.dwHighDateTime = (uint)(fileTime2 >> 32);
-            lastAccessTime.dwLowDateTime = (uint)fileTime2;
+            lastAccessTime.dwHighDateTime = (uint)(accessedFileTime >> 32);
+            lastAccessTime.dwLowDateTime = (uint)accessedFileTime;
 
-            lastWriteTime.dwHighDateTime = (uint)(fileTime3 >> 32);
-            lastWriteTime.dwLowDateTime = (uint)fileTime3;
+            lastWriteTime.dwHighDateTime = (uint)(writtenFileTime >> 32);
+            lastWriteTime.dwLowDateTime = (uint)writtenFileTime;
 
             if (!Win32.SetFileTime(hFile, ref creationFileTime, ref lastAccessTime, ref lastWriteTime)){
                 hFile.Dispose();
@@ -597,9 +597,9 @@ namespace WELLEVIK {
         /// <param name="source">A string representing a path to the source file system entry</param>
         /// <param name="target">A string representing a path to the target file system entry</param>
         public static void CopyFileTimes(string source, string target) {
-            DateTime creationTime, accessTime, writeTime, defaultTime;
+            DateTime creationTime, accessTime, writeTime;
             // Now stays in place for any source timestamp that GetFileTimes cannot convert.
-            defaultTime = creationTime = accessTime = writeTime = DateTime.Now;
+            creationTime = accessTime = writeTime = DateTime.Now;
             FileSystem.GetFileTimes(source, ref creationTime, ref accessTime, ref writeTime);
             FileSystem.SetFileTimes(target, creationTime, accessTime, writeTime);
         }
@@ -761,12 +761,12 @@ namespace WELLEVIK {
         }
 
         public static Win32.FileAttributes ClearAttribs(string path) {
-            Win32.FileAttributes p = GetFileAttributes(path);
+            Win32.FileAttributes attribs = GetFileAttributes(path);
             // Hidden and ReadOnly are cleared so that DeleteFileW and RemoveDirectoryW do not fail
             // on read-only entries. The new attributes are returned.
-            p = p & ~Win32.FileAttributes.Hidden & ~Win32.FileAttributes.ReadOnly;
-            SetFileAttributes(path, p);
-            return p;
+            attribs = attribs & ~Win32.FileAttributes.Hidden & ~Win32.FileAttributes.ReadOnly;
+            SetFileAttributes(path, attribs);
+            return attribs;
         }
 
         public static void SafeDeletePath(string path) {
