@@ -10,17 +10,17 @@ namespace ShadowCopyCloner
             string ret = string.Empty;
 
             // overall pattern to match
-            Regex r = new Regex(@"default\=(?<type>scsi|multi)\((?<busNum>[0-9]+)\)disk\((?<diskNum>[0-9]+)\)rdisk\((?<rDiskNum>[0-9]+)\)partition\((?<partNum>[0-9]+)\)(?<pathAndName>.*)", RegexOptions.IgnoreCase);
-            Regex r2 = new Regex(@"(?<type>scsi|multi)\((?<busNum>[0-9]+)\)disk\((?<diskNum>[0-9]+)\)rdisk\((?<rDiskNum>[0-9]+)\)partition\((?<partNum>[0-9]+)\)(?<pathAndName>.*)", RegexOptions.IgnoreCase);
+            Regex defaultRegex = new Regex(@"default\=(?<type>scsi|multi)\((?<busNum>[0-9]+)\)disk\((?<diskNum>[0-9]+)\)rdisk\((?<rDiskNum>[0-9]+)\)partition\((?<partNum>[0-9]+)\)(?<pathAndName>.*)", RegexOptions.IgnoreCase);
+            Regex entryRegex = new Regex(@"(?<type>scsi|multi)\((?<busNum>[0-9]+)\)disk\((?<diskNum>[0-9]+)\)rdisk\((?<rDiskNum>[0-9]+)\)partition\((?<partNum>[0-9]+)\)(?<pathAndName>.*)", RegexOptions.IgnoreCase);
 
             string[] entries = Regex.Split(bootIniContents, Environment.NewLine);
             foreach (string entry in entries)
             {
                 string trimmedEntry = entry.Trim();
-                if (r.IsMatch(trimmedEntry))
+                if (defaultRegex.IsMatch(trimmedEntry))
                 {
                     // default entry
-                    Match m = r.Match(trimmedEntry);
+                    Match m = defaultRegex.Match(trimmedEntry);
                     string type = m.Groups["type"].Value;
                     uint busNum = Convert.ToUInt32(m.Groups["busNum"].Value);
                     uint diskNum = Convert.ToUInt32(m.Groups["diskNum"].Value);
@@ -39,10 +39,10 @@ namespace ShadowCopyCloner
                         ret += entry + Environment.NewLine;
                     }
                 }
-                else if (r2.IsMatch(trimmedEntry))
+                else if (entryRegex.IsMatch(trimmedEntry))
                 {
                     // automatically created or existing entry
-                    Match m = r2.Match(trimmedEntry);
+                    Match m = entryRegex.Match(trimmedEntry);
                     string type = m.Groups["type"].Value;
                     uint busNum = Convert.ToUInt32(m.Groups["busNum"].Value);
                     uint diskNum = Convert.ToUInt32(m.Groups["diskNum"].Value);

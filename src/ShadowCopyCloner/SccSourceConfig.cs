@@ -28,16 +28,16 @@ namespace ShadowCopyCloner
                 // load the file
                 FileInfo configFI = new FileInfo(configPath);
                 configFI.Attributes = configFI.Attributes & ~FileAttributes.Hidden;
-                using (StreamReader sw = File.OpenText(configPath))
+                using (StreamReader sr = File.OpenText(configPath))
                 {
-                    string line = sw.ReadLine();
+                    string line = sr.ReadLine();
                     if (!line.Equals("SCC SOURCE CONFIGURATION FILE VERSION 1"))
                     {
                         throw new Exception("Source config file is wrong version, or not a config file.");
                     }
 
                     // BackupID
-                    line = sw.ReadLine();
+                    line = sr.ReadLine();
                     if (!line.StartsWith("BackupID: "))
                     {
                         throw new Exception("Source config file BackupID is not in the right place.");
@@ -46,7 +46,7 @@ namespace ShadowCopyCloner
                     BackupID = new Guid(line);
 
                     // LastBackup
-                    line = sw.ReadLine();
+                    line = sr.ReadLine();
                     if (!line.StartsWith("LastBackup: "))
                     {
                         throw new Exception("Source config file LastBackup is not in the right place.");
@@ -56,7 +56,7 @@ namespace ShadowCopyCloner
 
                     // NumTargets
                     int numTargets = 0;
-                    line = sw.ReadLine();
+                    line = sr.ReadLine();
                     if (!line.StartsWith("NumTargets: "))
                     {
                         throw new Exception("Source config file NumTargets is not in the right place.");
@@ -69,7 +69,7 @@ namespace ShadowCopyCloner
 
                     for (int i = 0; i < numTargets; i++)
                     {
-                        line = sw.ReadLine();
+                        line = sr.ReadLine();
                         int idx = line.IndexOf(":");
                         string key = line.Substring(0, idx);
                         string val = line.Substring(idx + 1);
@@ -78,9 +78,9 @@ namespace ShadowCopyCloner
 
                     // SkippedPaths
                     skippedPaths = new List<string>();
-                    while (!sw.EndOfStream)
+                    while (!sr.EndOfStream)
                     {
-                        line = sw.ReadLine();
+                        line = sr.ReadLine();
                         skippedPaths.Add(line);
                     }
                 }
